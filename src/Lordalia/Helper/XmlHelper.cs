@@ -180,7 +180,7 @@ namespace Lordalia.Helper
             // the XML document class.
             var signedXml = new SignedXml(xmlDoc);
             var namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
-            namespaceManager.AddNamespace("ds", SignedXml.XmlDsigNamespaceUri);
+            namespaceManager.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
 
             // Find the "Signature" node.
             var signatureNode = xmlDoc.SelectSingleNode("//ds:Signature", namespaceManager) as XmlElement;
