@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
+using ClickOnceUtility;
 
 namespace Lordalia.Helper
 {
@@ -132,10 +132,7 @@ namespace Lordalia.Helper
 
         private static string ComputeHash(byte[] buffer, int count)
         {
-            using (var sha1 = SHA1.Create())
-            {
-                return Convert.ToBase64String(sha1.ComputeHash(buffer, 0, count));
-            }
+            return Program.ComputeSHA1HashAsBase64(new MemoryStream(buffer, 0, count));
         }
     }
 }
