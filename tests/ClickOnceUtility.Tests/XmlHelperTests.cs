@@ -49,33 +49,40 @@ namespace ClickOnceUtility.Tests
             Assert.Equal(2, errors.Count);
         }
 
-        [Fact]
-        public void VerifyXmlSignatureChecksRsaSha256Signature()
+        private static string Sign(string xml, RSA key)
         {
-            const string signatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha256";
-            const string digestMethod = "http://www.w3.org/2000/09/xmldsig#sha256";
-            CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), signatureMethod);
-            CryptoConfig.AddAlgorithm(typeof(SHA256Cng), digestMethod);
-
             var document = new XmlDocument { PreserveWhitespace = true };
-            document.LoadXml("<assembly><file name='a.dll' size='3'/></assembly>");
-            Assert.False(XmlHelper.VerifyXmlSignature(Stream(document.OuterXml)));
+            document.LoadXml(xml);
+            var signedXml = new SignedXml(document) { SigningKey = key };
+            signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha256";
+            var reference = new Reference("") { DigestMethod = "http://www.w3.org/2000/09/xmldsig#sha256" };
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signedXml.AddReference(reference);
+            signedXml.KeyInfo = new KeyInfo();
+            signedXml.KeyInfo.AddClause(new RSAKeyValue(key));
+            signedXml.ComputeSignature();
+            document.DocumentElement.AppendChild(document.ImportNode(signedXml.GetXml(), true));
+            return document.OuterXml;
+        }
 
-            using (var rsa = new RSACryptoServiceProvider(2048))
+        [Fact]
+        public void VerifyXmlSignatureChecksRsaSha256SignatureOfTrustedKey()
+        {
+            CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), "http://www.w3.org/2000/09/xmldsig#rsa-sha256");
+            CryptoConfig.AddAlgorithm(typeof(SHA256Cng), "http://www.w3.org/2000/09/xmldsig#sha256");
+            const string xml = "<assembly><file name='a.dll' size='3'/></assembly>";
+
+            using (var trusted = new RSACryptoServiceProvider(2048))
+            using (var other = new RSACryptoServiceProvider(2048))
             {
-                var signedXml = new SignedXml(document) { SigningKey = rsa };
-                signedXml.SignedInfo.SignatureMethod = signatureMethod;
-                var reference = new Reference("") { DigestMethod = digestMethod };
-                reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-                signedXml.AddReference(reference);
-                signedXml.KeyInfo = new KeyInfo();
-                signedXml.KeyInfo.AddClause(new RSAKeyValue(rsa));
-                signedXml.ComputeSignature();
-                document.DocumentElement.AppendChild(document.ImportNode(signedXml.GetXml(), true));
-            }
+                Assert.False(XmlHelper.VerifyXmlSignature(Stream(xml), trusted));
 
-            Assert.True(XmlHelper.VerifyXmlSignature(Stream(document.OuterXml)));
-            Assert.False(XmlHelper.VerifyXmlSignature(Stream(document.OuterXml.Replace("size=\"3\"", "size=\"4\""))));
+                var signed = Sign(xml, trusted);
+                Assert.True(XmlHelper.VerifyXmlSignature(Stream(signed), trusted));
+                Assert.False(XmlHelper.VerifyXmlSignature(Stream(signed.Replace("size=\"3\"", "size=\"4\"")), trusted));
+                // Signed with another key that the signature carries along.
+                Assert.False(XmlHelper.VerifyXmlSignature(Stream(Sign(xml, other)), trusted));
+            }
         }
     }
 }

@@ -158,9 +158,10 @@ namespace Lordalia.Helper
         }
 
         /// <summary>
-        /// Validiert ob die Signatur des übergebenen XML's stimmt.
+        /// Validiert ob die Signatur des übergebenen XML's stimmt und mit dem vertrauenswürdigen Schlüssel erstellt wurde.
         /// </summary>
-        public static bool VerifyXmlSignature(Stream stream)
+        /// <param name="trustedKey">Öffentlicher Schlüssel, mit dem das XML signiert sein muss.</param>
+        public static bool VerifyXmlSignature(Stream stream, AsymmetricAlgorithm trustedKey)
         {
             // create a new XML document
             var xmlDocument = new XmlDocument {PreserveWhitespace = true};
@@ -171,10 +172,10 @@ namespace Lordalia.Helper
             xmlDocument.Load(stream);
             stream.Position = 0;
 
-            return VerifyXmlSignature(xmlDocument);
+            return VerifyXmlSignature(xmlDocument, trustedKey);
         }
 
-        private static bool VerifyXmlSignature(XmlDocument xmlDoc)
+        private static bool VerifyXmlSignature(XmlDocument xmlDoc, AsymmetricAlgorithm trustedKey)
         {
             // Create a new SignedXml object and pass it
             // the XML document class.
@@ -196,7 +197,7 @@ namespace Lordalia.Helper
             if (!signedXml.CheckSignatureReturningKey(out pk))
                 return false;
 
-            return signedXml.CheckSignature(pk);
+            return signedXml.CheckSignature(trustedKey);
         }
     }
 }
