@@ -49,13 +49,16 @@ namespace ClickOnceUtility.Tests
             Assert.Equal(2, errors.Count);
         }
 
+        private const string SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha256";
+        private const string DigestMethod = "http://www.w3.org/2000/09/xmldsig#sha256";
+
         private static string Sign(string xml, RSA key)
         {
             var document = new XmlDocument { PreserveWhitespace = true };
             document.LoadXml(xml);
             var signedXml = new SignedXml(document) { SigningKey = key };
-            signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha256";
-            var reference = new Reference("") { DigestMethod = "http://www.w3.org/2000/09/xmldsig#sha256" };
+            signedXml.SignedInfo.SignatureMethod = SignatureMethod;
+            var reference = new Reference("") { DigestMethod = DigestMethod };
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             signedXml.AddReference(reference);
             signedXml.KeyInfo = new KeyInfo();
@@ -68,8 +71,8 @@ namespace ClickOnceUtility.Tests
         [Fact]
         public void VerifyXmlSignatureChecksRsaSha256SignatureOfTrustedKey()
         {
-            CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), "http://www.w3.org/2000/09/xmldsig#rsa-sha256");
-            CryptoConfig.AddAlgorithm(typeof(SHA256Cng), "http://www.w3.org/2000/09/xmldsig#sha256");
+            CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), SignatureMethod);
+            CryptoConfig.AddAlgorithm(typeof(SHA256Cng), DigestMethod);
             const string xml = "<assembly><file name='a.dll' size='3'/></assembly>";
 
             using (var trusted = new RSACryptoServiceProvider(2048))
