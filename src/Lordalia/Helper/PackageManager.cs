@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using ClickOnceUtility;
 using ClickOnceUtility.UiHelper;
 using ClickOnceUtility.View;
-using Lordalia.Helper;
 
 namespace Lordalia.Helper
 {
@@ -71,7 +70,7 @@ namespace Lordalia.Helper
                 var downloadStreamFile = file + ".download";
 
                 using (var streamFile = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var writeStream = System.IO.File.OpenWrite(downloadStreamFile))
+                using (var writeStream = File.OpenWrite(downloadStreamFile))
                 {
                     FileDownloadHelper.GenerateCheckFile(streamFile, writeStream, 33554432);
                 }
@@ -88,7 +87,7 @@ namespace Lordalia.Helper
         public static Func<string, Func<Stream, bool>, bool> LocalPackageLookup(string directory, 
             bool SearchInAllDirectoriesInParentDirectory = false)
         {
-            const string searchPattern = "*" + PackageManager.PackageEnding;
+            const string searchPattern = "*" + PackageEnding;
             IEnumerable<string> directories = new []{directory}.AsEnumerable();
             if (SearchInAllDirectoriesInParentDirectory)
             {
@@ -104,7 +103,7 @@ namespace Lordalia.Helper
                         var package = ReadPackage(fileStream);
                         package.Files = package.Files.Concat(new[]
                         {
-                            new PackageManager.Package.PackageFileInfo()
+                            new Package.PackageFileInfo()
                             {
                                 Filename = Path.GetFileName(filePath),
                                 Hash = ComputeHash(fileStream),
@@ -161,7 +160,7 @@ namespace Lordalia.Helper
                         package = ReadPackage(memoryStream);
                         package.Files = package.Files.Concat(new[]
                         {
-                            new PackageManager.Package.PackageFileInfo()
+                            new Package.PackageFileInfo()
                             {
                                 Filename = Path.GetFileName(uri.GetLeftPart(UriPartial.Path)),
                                 Hash = ComputeHash(memoryStream),
@@ -260,7 +259,6 @@ namespace Lordalia.Helper
             Action<string, int, int, long, long> showProgress = (file, index, count, actualBytes, totalBytes) =>
             {
                 Console.WriteLine("{0}/{1}: {2} - {3}%", index, count, file, actualBytes / (float)totalBytes * 100);
-                return;
             };
 
             Func<bool> initializationComplete = () =>
@@ -293,10 +291,8 @@ namespace Lordalia.Helper
                     wnd.Dispatcher.BeginInvoke((Action)(() =>
                     {
                         vm.Progress.Text = $"Downloading: {actualBytes/1024/1024} MB of {totalBytes/1024/1024} MB";
-                        vm.Progress.Value = (float)actualBytes / (float)totalBytes * 100;
-                        return;
+                        vm.Progress.Value = (float)actualBytes / totalBytes * 100;
                     }));
-                    return;
                 };
 
                 finish = () => wnd.Dispatcher.BeginInvoke((Action)(() =>
@@ -329,7 +325,7 @@ namespace Lordalia.Helper
             }
             
 
-            tempFolderName += System.IO.Path.DirectorySeparatorChar;
+            tempFolderName += Path.DirectorySeparatorChar;
 
             var files = moveFiles.Select(f => new
             {
