@@ -67,7 +67,7 @@ namespace Lordalia.Helper
             foreach (var fileToDownload in hashesAndFiles.Where(f => f.Size > 33554432L))
             {
                 var file = Path.Combine(outputDirectory, fileToDownload.FilePathRelativeToOutputDir);
-                var downloadStreamFile = file + ".download";
+                var downloadStreamFile = file + FileDownloadHelper.CheckFileEnding;
 
                 using (var streamFile = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var writeStream = File.OpenWrite(downloadStreamFile))
