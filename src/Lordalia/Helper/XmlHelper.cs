@@ -192,9 +192,7 @@ namespace Lordalia.Helper
 
             CryptoConfig.AddAlgorithm(typeof (RSAPKCS1SHA256SignatureDescription), new[] { Sha256SignatureMethodUri });
             CryptoConfig.AddAlgorithm(typeof (SHA256Cng), new[] { Sha256DigestMethod });
-            AsymmetricAlgorithm pk = null;
-            
-            if (!signedXml.CheckSignatureReturningKey(out pk))
+            if (!signedXml.CheckSignatureReturningKey(out _))
                 return false;
 
             return signedXml.CheckSignature(trustedKey);
