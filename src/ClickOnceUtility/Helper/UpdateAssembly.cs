@@ -1,11 +1,8 @@
 using Mono.Cecil;
-using Mono.Cecil.Cil;
 using System;
 using System.Linq;
 using System.Reflection;
 using System.IO;
-using AssemblyMetadataAttribute = System.Reflection.AssemblyMetadataAttribute;
-using MethodAttributes = Mono.Cecil.MethodAttributes;
 
 namespace ClickOnceUtility.Helper
 {
@@ -117,7 +114,6 @@ namespace ClickOnceUtility.Helper
                     // Signing during the write is required because changing the attributes
                     // invalidates the existing strong-name signature.
                     assembly.Write(outputStream, new WriterParameters { StrongNameKeyPair = GetStrongName() });
-                    return;
                 }
             }
         }
